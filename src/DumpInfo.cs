@@ -127,22 +127,20 @@ namespace BravaRa
                         {
                             builder.AppendFormat("TA(2) = 0x{0:X02}", val.value);
                             builder.AppendFormat(" - Protocol to be used in spec mode: T= {0}", val.specProto);
-                            // Bit 8 and bit 1 of protoChange are tested on their own, but both
-                            // lookups index the tables with the whole protoChange value; a value
-                            // that is missing from a table throws, which aborts the entire ATR
-                            // dump.
+                            // Bit 8 (protoChange) and bit 5 (protoDef) are each described by
+                            // their own PROTOMODE entry.
                             if ((val.protoChange & 8) == 8)
                             {
-                                builder.AppendFormat(" - {0}", PROTOMODEString.TableSet[(PROTOMODE)val.protoChange]);
+                                builder.AppendFormat(" - {0}", PROTOMODEString.TableSet[PROTOMODE.ProtocolChange]);
                             }
                             else
                             {
-                                builder.AppendFormat(" - {0}", PROTOMODEString.TableNotSet[(PROTOMODE)val.protoChange]);
+                                builder.AppendFormat(" - {0}", PROTOMODEString.TableNotSet[PROTOMODE.ProtocolChange]);
                             }
-                            if ((val.protoChange & 1) == 1)
-                                builder.AppendFormat(" - {0}", PROTOMODEString.TableSet[(PROTOMODE)val.protoChange]);
+                            if ((val.protoDef & 1) == 1)
+                                builder.AppendFormat(" - {0}", PROTOMODEString.TableSet[PROTOMODE.ImplicitlyDefine]);
                             else
-                                builder.AppendFormat(" - {0}", PROTOMODEString.TableNotSet[(PROTOMODE)val.protoChange]);
+                                builder.AppendFormat(" - {0}", PROTOMODEString.TableNotSet[PROTOMODE.ImplicitlyDefine]);
                             builder.Append("\n");
                         }
                     }
@@ -551,9 +549,9 @@ namespace BravaRa
                         // This lookup's result is not used in the format, but a value missing from
                         // the table still throws and sends the output to the Unknown branch.
                         builder.AppendFormat("Mechanical:           \n", SCardMechanismString.table[(SCardMechanism)attribs.MechCharacteristics]);
-                        // The no-special-characteristics label is printed when the masked bit is
-                        // clear, the opposite sense of the three tests that follow.
-                        if ((mechanical & (uint)SCardMechanism.SCARD_M_NOSPECCHAR) == 0x00000000)
+                        // The no-special-characteristics label is printed only when no
+                        // mechanism bit is set.
+                        if (mechanical == (uint)SCardMechanism.SCARD_M_NOSPECCHAR)
                             builder.AppendFormat("                      {0}\n", SCardMechanismString.table[SCardMechanism.SCARD_M_NOSPECCHAR]);
                         if ((mechanical & ((uint)SCardMechanism.SCARD_M_CARDCAPTURE)) == 0x00000004)
                             builder.AppendFormat("                      {0}\n", SCardMechanismString.table[SCardMechanism.SCARD_M_CARDCAPTURE]);
@@ -1050,7 +1048,7 @@ namespace BravaRa
                     if ((ent.value[0] & 0x80) == 0x80) builder.AppendFormat("            - Application selection by {0}\n", SCardServiceValueString.table[SCardServiceValue.FULLDFNAME]);
                     if ((ent.value[0] & 0x40) == 0x40) builder.AppendFormat("            - Application selection by {0}\n", SCardServiceValueString.table[SCardServiceValue.PARTDFNAME]);
                     if ((ent.value[0] & 0x20) == 0x20) builder.AppendFormat("            - {0}\n", SCardServiceValueString.table[SCardServiceValue.BERTLVEFDIR]);
-                    if ((ent.value[0] & 0x10) == 0x10) builder.AppendFormat("            - {0}\n", SCardServiceValueString.table[SCardServiceValue.BERTLVEFDIR]);
+                    if ((ent.value[0] & 0x10) == 0x10) builder.AppendFormat("            - {0}\n", SCardServiceValueString.table[SCardServiceValue.BERTLVEFATR]);
                     builder.Append("            - EF.DIR and EF.ATR access services : ");
 
                 }
