@@ -173,6 +173,8 @@ namespace HSUtils
 		private const uint REG_MULTI_SZ = 7;
 		private const int PROPERTY_BUFFER_SZ = 4096;
 		private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+		// CharSet.Auto passes UTF-16 on Windows and UTF-8 elsewhere, and properties come back alike.
+		private static readonly Encoding AutoEncoding = OperatingSystem.IsWindows() ? Encoding.Unicode : Encoding.UTF8;
 
 		[StructLayout(LayoutKind.Sequential)]
 		private struct SP_DEVINFO_DATA
@@ -192,7 +194,7 @@ namespace HSUtils
 
 		[DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		private static extern bool SetupDiGetDeviceRegistryProperty(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData,
-			uint property, out uint propertyRegDataType, IntPtr propertyBuffer, uint propertyBufferSize, out uint requiredSize);
+			uint property, out uint propertyRegDataType, byte[] propertyBuffer, uint propertyBufferSize, out uint requiredSize);
 
 		[DllImport("setupapi.dll", SetLastError = true)]
 		private static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
@@ -205,7 +207,7 @@ namespace HSUtils
 			out Dictionary<HSSetupDiGetDeviceRegistryPropertyEnum, object> properties)
 		{
 			IntPtr devInfoSet = IntPtr.Zero;
-			IntPtr buffer = IntPtr.Zero;
+			byte[] buffer = new byte[PROPERTY_BUFFER_SZ];
 
 			properties = null;
 
@@ -224,7 +226,6 @@ namespace HSUtils
 				if (!SetupDiOpenDeviceInfo(devInfoSet, deviceID, IntPtr.Zero, 0, ref devInfo))
 					return CommonReturnCode.RT_FAILED;
 
-				buffer = Marshal.AllocHGlobal(PROPERTY_BUFFER_SZ);
 				properties = new Dictionary<HSSetupDiGetDeviceRegistryPropertyEnum, object>();
 
 				foreach (HSSetupDiGetDeviceRegistryPropertyEnum property in Enum.GetValues(typeof(HSSetupDiGetDeviceRegistryPropertyEnum)))
@@ -233,31 +234,16 @@ namespace HSUtils
 						buffer, PROPERTY_BUFFER_SZ, out uint requiredSize))
 						continue;
 
-					if (regType == REG_SZ)
-					{
-						properties[property] = Marshal.PtrToStringAuto(buffer);
-					}
-					else if (regType == REG_MULTI_SZ)
-					{
-						List<string> values = new List<string>();
-						IntPtr next = buffer;
-						string value;
+					string text = AutoEncoding.GetString(buffer, 0, (int)Math.Min(requiredSize, PROPERTY_BUFFER_SZ));
 
-						while (!String.IsNullOrEmpty(value = Marshal.PtrToStringAuto(next)))
-						{
-							values.Add(value);
-							// the next string starts past this one's terminator: bytes here, UTF-16 units on Windows
-							next += Marshal.SystemDefaultCharSize == 1 ? Encoding.UTF8.GetByteCount(value) + 1 : (value.Length + 1) * 2;
-						}
-						properties[property] = values;
-					}
+					if (regType == REG_SZ)
+						properties[property] = text.TrimEnd('\0');
+					else if (regType == REG_MULTI_SZ)
+						properties[property] = new List<string>(text.Split('\0', StringSplitOptions.RemoveEmptyEntries));
 				}
 			}
 			finally
 			{
-				if (buffer != IntPtr.Zero)
-					Marshal.FreeHGlobal(buffer);
-
 				if (devInfoSet != IntPtr.Zero && devInfoSet != INVALID_HANDLE_VALUE)
 					SetupDiDestroyDeviceInfoList(devInfoSet);
 			}

@@ -1795,6 +1795,7 @@ namespace BravaRa
                         NLog.LogManager.GetCurrentClassLogger()?.Warn("No Smart Card present in Reader '" + readerName + "'");
                         // lets just let hCard be zero and we will return SCARD_S_SUCCESS with no ATR data
                         hCard = IntPtr.Zero;
+                        retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
                     }
                     else
                         throw new SCardException(WinSCardAPIResources.SCARDCONNECTFAIL, retCode);
