@@ -98,12 +98,27 @@ namespace HSUtils
 			return value.ToString();
 		}
 
+		private const uint FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
+		private const uint FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
+		private const int MESSAGE_BUFFER_SZ = 1024;
+
+		[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+		private static extern int FormatMessage(uint flags, IntPtr source, uint messageId, uint languageId,
+			StringBuilder buffer, int size, IntPtr arguments);
+
 		/// <summary>
-		/// The system's message for a Win32 error code.
+		/// The system's message for a Win32 error code (FormatMessage), without its trailing line end;
+		/// Win32Exception's text where the system has none.
 		/// </summary>
 		public static string GetLastErrorMessage(int errorCode)
 		{
-			return new Win32Exception(errorCode).Message;
+			StringBuilder message = new StringBuilder(MESSAGE_BUFFER_SZ);
+
+			if (FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero, (uint)errorCode, 0,
+				message, message.Capacity, IntPtr.Zero) == 0)
+				return new Win32Exception(errorCode).Message;
+
+			return message.ToString().TrimEnd('\r', '\n');
 		}
 	}
 

@@ -192,6 +192,8 @@ namespace BravaRa.Tests
 			Assert.Equal("USB", WinSCard.SCardReadTypeToString(SCardReaderType.SCARD_READER_TYPE_USB));
 			Assert.Equal("WinSCard Error Code: No Smart Card Info Entries available",
 				WinSCard.WinScardErrorString(SCardFunctionReturnCodes.SCARD_W_NO_CARD_INFO_ENTRIES));
+			Assert.Equal("WinSCard Error Code: The smart card service is not running.",
+				WinSCard.WinScardErrorString(SCardFunctionReturnCodes.SCARD_E_NO_SERVICE));
 			Assert.Equal("WinSCard: " + new System.ComponentModel.Win32Exception(2).Message, WinSCard.WinScardErrorString(2));
 		}
 	}

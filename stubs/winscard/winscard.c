@@ -5,7 +5,10 @@
  * shared library lets the library's code run here: it exports, with the ABI that the C#
  * declarations marshal on Linux (DWORD = 32 bits, handles pointer-sized, strings as UTF-8), exactly
  * the Windows functions the project calls: WINSCARD.DLL's SCard* functions, kernel32's
- * WaitForSingleObject, ntdll's RtlGetVersion and setupapi's device property calls. The Makefile
+ * WaitForSingleObject and FormatMessage, ntdll's RtlGetVersion and setupapi's device property
+ * calls. FormatMessage words, in a short sentence of its own, the Windows codes that the library's
+ * SCardFunctionReturnCodes holds (success, ERROR_NOT_SUPPORTED and the SCARD_E_, SCARD_F_ and
+ * SCARD_W_ codes; not the library's own two) and returns 0 for any other code. The Makefile
  * builds it under each DLL's name as .NET looks for it here (libWINSCARD.DLL.so, ...).
  *
  * It answers from the plain reader file named by the environment variable WINSCARD_READERS, read
@@ -515,6 +518,55 @@ DWORD WaitForSingleObject(HANDLE object, DWORD milliseconds)
 		usleep(POLL_MS * 1000);
 	}
 	return WAIT_OBJECT_0;
+}
+
+/* ---- kernel32.dll: the system's message for a code, ending in a line end as Windows' do ---- */
+
+static const struct message {
+	DWORD code;
+	const char *text;
+} messages[] = {
+	{ SCARD_S_SUCCESS, "The operation succeeded." },
+	{ ERROR_NOT_SUPPORTED, "The request is not supported." },
+	{ 0x80100001, "An internal consistency check of the smart card service failed." },
+	{ 0x80100002, "The action was cancelled by a cancel request." },
+	{ SCARD_E_INVALID_HANDLE, "The handle given is not valid." },
+	{ SCARD_E_INVALID_PARAMETER, "One or more of the parameters given could not be accepted." },
+	{ 0x80100007, "An internal wait of the smart card service took too long." },
+	{ SCARD_E_INSUFFICIENT_BUFFER, "The buffer given for the returned data is too small." },
+	{ SCARD_E_UNKNOWN_READER, "The reader named is not known." },
+	{ SCARD_E_TIMEOUT, "The timeout given ran out before the wait ended." },
+	{ 0x8010000D, "The smart card named is not known." },
+	{ SCARD_E_PROTO_MISMATCH, "The card does not support the protocol requested." },
+	{ 0x80100011, "One or more of the values given could not be read as valid." },
+	{ 0x80100012, "The system cancelled the action, for example on logging off or shutting down." },
+	{ 0x80100014, "An error of unknown cause occurred." },
+	{ 0x80100015, "The ATR taken from the registry is not a valid ATR." },
+	{ SCARD_E_READER_UNAVAILABLE, "The reader cannot be used at the moment." },
+	{ 0x8010001A, "The reader's driver does not meet the smart card service's needs." },
+	{ SCARD_E_NO_SERVICE, "The smart card service is not running." },
+	{ 0x8010001E, "The smart card service has stopped." },
+	{ 0x8010001F, "The smart card service met an unexpected error." },
+	{ 0x80100022, "The card does not support the feature requested." },
+	{ SCARD_E_NO_READERS_AVAILABLE, "No smart card reader is available." },
+	{ SCARD_W_UNRESPONSIVE_CARD, "The card does not answer a reset." },
+	{ SCARD_W_REMOVED_CARD, "The card has been removed, so it can no longer be talked to." },
+};
+
+/* The text as UTF-8 into buffer (size in chars), with its length; 0 for an unknown code or a short buffer. */
+DWORD FormatMessage(DWORD flags, const void *source, DWORD id, DWORD language, char *buffer, DWORD size,
+	void *arguments)
+{
+	size_t i;
+	int len;
+
+	for (i = 0; i < sizeof(messages) / sizeof(messages[0]); i++) {
+		if (messages[i].code != id)
+			continue;
+		len = snprintf(buffer, size, "%s\r\n", messages[i].text);
+		return len < 0 || (DWORD)len >= size ? 0 : (DWORD)len;
+	}
+	return 0;
 }
 
 /* ---- ntdll.dll: Windows' version and product type from the reader file ---- */
