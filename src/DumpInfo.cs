@@ -343,7 +343,7 @@ namespace BravaRa
                 StringBuilder builder = new StringBuilder();
                 builder.AppendFormat($"[Smart Card Information]\n");
                 builder.AppendFormat($"Category:                {scInfo.Category}\n");
-                builder.AppendFormat($"Unique ID:               {scInfo.UniqueId}\n");
+                builder.Append($"Unique ID:               {scInfo.UniqueId}\n");
                 builder.AppendFormat($"Card Interfaces:\n");
                 builder.AppendFormat($"    Available Card Interfaces:\n");
                 for (int i = 0; i < scInfo.CardInterfaces.Interfaces.Count; i++)
@@ -399,7 +399,7 @@ namespace BravaRa
                     // never by its content.
                     if (scInfo.CustomInformation.GetType() == typeof(string))
                     {
-                        builder.AppendFormat($"    {(string)scInfo.CustomInformation}\n");
+                        builder.Append($"    {(string)scInfo.CustomInformation}\n");
                     }
                     else
                     {
@@ -412,7 +412,7 @@ namespace BravaRa
                     builder.AppendFormat($"Associations:\n");
                     foreach (SmartCardInfo.DllAssociation association in scInfo.Associations)
                     {
-                        builder.AppendFormat($"                         {association.AssociationID} ({association.ProviderType})\n");
+                        builder.Append($"                         {association.AssociationID} ({association.ProviderType})\n");
                     }
                 }
                 if ((opts & DumpWinSCardDetailsOptions.CONSOLE) == DumpWinSCardDetailsOptions.CONSOLE)
@@ -619,10 +619,7 @@ namespace BravaRa
                 {
                     if (attribs.CardInfo != null)
                     {
-                        // The card-info text is passed as a format string, so a brace in any value
-                        // from that text would make AppendFormat throw and fail the whole reader
-                        // dump.
-                        builder.AppendFormat(DumpInfo.DumpSCardInfoToString(attribs.CardInfo));
+                        builder.Append(DumpInfo.DumpSCardInfoToString(attribs.CardInfo));
                     }
                     else
                     {

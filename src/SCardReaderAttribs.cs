@@ -1214,10 +1214,7 @@ namespace BravaRa
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, rtnCde);
                     }
-                    // The result of this call is not stored in rtnCde. The following check
-                    // therefore tests the earlier IFSC result, so an IFSD failure does not stop
-                    // the method.
-                    WinSCard.GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_IFSD,
+                    rtnCde = WinSCard.GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_IFSD,
                             out _curByteSzInfoDeviceSz);
                     if (rtnCde != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {

@@ -1551,7 +1551,7 @@ namespace BravaRa
             {
 
                 // close the Smart Card Reader
-                if (hContext != IntPtr.Zero)
+                if (hCard != IntPtr.Zero)
                     SCardDisconnect(hCard, SCardDisposition.SCARD_LEAVE_CARD);
 
                 // close the context handle.

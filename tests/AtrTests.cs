@@ -23,7 +23,7 @@ namespace BravaRa.Tests
 
 		public static SCardInfoEntry CardEntry(byte[] atr)
 		{
-			SCardInfoEntry entry = new SCardInfoEntry { Category = "PIV", UniqueId = "card-1", Manufacturer = "Maker",
+			SCardInfoEntry entry = new SCardInfoEntry { Category = "PIV", UniqueId = "{6D5B2B6A-1F2E-4C3D-9A8B-7C6D5E4F3A2B}", Manufacturer = "Maker",
 				CardSeriesString = "Series 1", PreferredProviderType = "KSP",
 				Associations = new List<DllAssociation> { new DllAssociation { AssociationID = "piv.dll", ProviderType = "KSP" } } };
 			entry.CardInterfaces.Interfaces.Add(new CardInterface { ATRArray = atr, InterfaceDetails = "contact" });
@@ -146,7 +146,7 @@ namespace BravaRa.Tests
 		{
 			string dump = DumpInfo.DumpSCardInfoToString(CardEntry(CardATR));
 
-			Assert.Contains("Unique ID:               card-1", dump);
+			Assert.Contains("Unique ID:               {6D5B2B6A-1F2E-4C3D-9A8B-7C6D5E4F3A2B}", dump);
 			Assert.Contains("ATR:     3B 97 96 91 81 31 FE 45 80 31 F0 73 C0 21 40 08", dump);
 			Assert.Contains("Key Sizes:       RSA2048, ECC256", dump);
 			Assert.Contains("piv.dll (KSP)", dump);

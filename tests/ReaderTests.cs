@@ -177,7 +177,7 @@ namespace BravaRa.Tests
 			Assert.DoesNotContain("No special characteristics", dump);
 			Assert.Contains("RAW ATR (Size 16): " + CardATRString, dump);
 			Assert.Contains("[Decoded ATR]\nTS    = 0x3B", dump);
-			Assert.Contains("Unique ID:               card-1", dump);
+			Assert.Contains("Unique ID:               {6D5B2B6A-1F2E-4C3D-9A8B-7C6D5E4F3A2B}", dump);
 		}
 
 		[Fact]
