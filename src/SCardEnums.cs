@@ -14,7 +14,7 @@ namespace BravaRa
 	};
 	/// When a device is noted as unsupported the enum indicates the cause of it becoming unsupported.
 	/// If the value is 0 then the device is supported.
-	public enum ZalraLia
+	public enum UnsupportedReaderReason
 	{
 		Supported = 0,
 		ReaderName = 1,

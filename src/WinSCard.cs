@@ -1214,7 +1214,7 @@ namespace BravaRa
             string outStr = string.Empty;
 
             // start by assuming the reader will be supported
-            ZalraLia reasons = ZalraLia.Supported;
+            UnsupportedReaderReason reasons = UnsupportedReaderReason.Supported;
 
             properties = null;
 
@@ -1234,7 +1234,7 @@ namespace BravaRa
                     // check.
                     supportedReader = false;
                     retCode = SCardFunctionReturnCodes.SCARD_E_READER_UNSUPPORTED;
-                    reasons |= ZalraLia.ReaderName;
+                    reasons |= UnsupportedReaderReason.ReaderName;
                     // readername check was problamatic... no reason to continue with checks... we know it is not supported
                     var logger = NLog.LogManager.GetCurrentClassLogger();
                     logger?.Info(String.Format(WinSCardAPIResources.SCARDRDRINDENIEDLIST, readerName));
@@ -1305,14 +1305,14 @@ namespace BravaRa
                                 // Contains is case-sensitive, so the resource constants must be
                                 // upper case to ever match. reasons collects every hit; any bit
                                 // set rejects the reader.
-                                reasons |= ZalraLia.ReaderName;
+                                reasons |= UnsupportedReaderReason.ReaderName;
                             }
 
                             // Check the device instance string for root\SWD\UICC isoXXXX (search isoXXXX) 
                             // case conversion was giving problems so converting to upper case to compare lhs == lhs)
                             if (devInstId.ToUpper().Contains(WinSCardAPIResources.SWDUICCISO))
                             {
-                                reasons |= ZalraLia.DeviceInstanceID;
+                                reasons |= UnsupportedReaderReason.DeviceInstanceID;
                             }
 
                             // collect the rest of the device information from device management
@@ -1330,7 +1330,7 @@ namespace BravaRa
 
                                     // read conversion failing if string is null so checking like this, but could us string.IsNullOrEmpty
                                     if ((!string.IsNullOrWhiteSpace(hwProp)) && (hwProp.ToUpper().Contains(WinSCardAPIResources.UICCISODEVICE)))
-                                        reasons |= ZalraLia.DeviceDescription;
+                                        reasons |= UnsupportedReaderReason.DeviceDescription;
                                 }
                                 
                                 // Check hardware id string list.
@@ -1342,7 +1342,7 @@ namespace BravaRa
                                         foreach (string hwString in hwList)
                                         {
                                             if (hwString.ToUpper().Contains(WinSCardAPIResources.ROOTUICCISO))
-                                                reasons |= ZalraLia.HardwareID;
+                                                reasons |= UnsupportedReaderReason.HardwareID;
                                         }
                                     }
                                 }
@@ -1350,7 +1350,7 @@ namespace BravaRa
 
                             // When the PnP lookup fails, only the name and device-instance checks
                             // decide the outcome.
-                            if (reasons == ZalraLia.Supported)
+                            if (reasons == UnsupportedReaderReason.Supported)
                             {
                                 supportedReader = true;
                             }
