@@ -851,7 +851,7 @@ namespace BravaRa
             char nullChar = '\0';
 
             bool cardPresent = false;
-            int retVal = -1;
+            int charsLeft = -1;
 
             Dictionary<HSSetupDiGetDeviceRegistryPropertyEnum, object> props = null;
 
@@ -891,9 +891,9 @@ namespace BravaRa
                     // including every separator null and the final extra null.
                     string readerList = Marshal.PtrToStringAuto(pmszReaders, (int)attrBufSz);
 
-                    // retVal holds the number of characters still unread in readerList, so each
+                    // charsLeft holds the number of characters still unread in readerList, so each
                     // Substring below stays inside the string.
-                    retVal = (int)attrBufSz;
+                    charsLeft = (int)attrBufSz;
 
                     if (scCardReaderAttribList == null)
                         scCardReaderAttribList = new Dictionary<string, SCardReaderAttribs>();
@@ -909,10 +909,10 @@ namespace BravaRa
 
                         int i = readerList.IndexOf(nullChar);
                         currentReader = readerList.Substring(0, i);
-                        // Example: "A\0BC\0\0" with attrBufSz 6. "A" leaves retVal 4 and
-                        // readerList "BC\0\0". "BC" leaves retVal 1 and readerList "\0", which
+                        // Example: "A\0BC\0\0" with attrBufSz 6. "A" leaves charsLeft 4 and
+                        // readerList "BC\0\0". "BC" leaves charsLeft 1 and readerList "\0", which
                         // ends the loop.
-                        retVal -= currentReader.Length + 1;
+                        charsLeft -= currentReader.Length + 1;
 
                         // Check to see if the reader is a supported reader.
                         if (options.HasFlag(SCardListReadersOptions.IS_SUPPORTED_CARDREADER))
@@ -997,7 +997,7 @@ namespace BravaRa
                         }
 
                         // move to next reader.
-                        readerList = readerList.Substring(i + 1, retVal);
+                        readerList = readerList.Substring(i + 1, charsLeft);
                     }
 
                     // free memory
@@ -1042,8 +1042,7 @@ namespace BravaRa
                     errMsg = "Exception occurred: " + exc.Message + ".";
                 }
 
-                var logger1 = NLog.LogManager.GetCurrentClassLogger();
-                logger1?.Error(errMsg);
+                logger?.Error(errMsg);
             }
             finally
             {
@@ -1683,7 +1682,7 @@ namespace BravaRa
             out SCardReaderAttribs outSCardReaderAttribs)
         {
             SCardFunctionReturnCodes retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-            bool tmpBool = false;
+            bool waitForServiceUp = false;
             SCardReaderAttribs scAttrib = null;
 
             try
@@ -1692,9 +1691,9 @@ namespace BravaRa
                 if (crdRdrName == null)
                     throw new SCardException("Card Reader Name argument is invalid", SCardFunctionReturnCodes.SCARD_E_INVALID_PARAMETER);
 
-                // tmpBool is false, so no service wait happens up front. hContext is passed by ref
-                // and may come back as a newly established context.
-                retCode = BravaRa.WinSCard.SCardManageContextValidityAndEstablishment(ref hContext, ref tmpBool, 3, 10000);
+                // waitForServiceUp is false, so no service wait happens up front. hContext is passed
+                // by ref and may come back as a newly established context.
+                retCode = BravaRa.WinSCard.SCardManageContextValidityAndEstablishment(ref hContext, ref waitForServiceUp, 3, 10000);
                 if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     throw new SCardException("Failed to perform context validataion and establishment", retCode);
 
