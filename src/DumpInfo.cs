@@ -27,10 +27,10 @@ namespace BravaRa
 
                 StringBuilder builder = new StringBuilder();
                 builder.AppendFormat("TS    = 0x{0:X02}", ATR.TS);
-                // Only 0x3B and 0x3F are labelled; for any other TS value the line is left
+                // Only the two conventions are labelled; for any other TS value the line is left
                 // unterminated and the T0 text follows on the same line.
-                if (ATR.TS == 0x3B) builder.AppendFormat(" - (Direct Convention)\n");
-                else if (ATR.TS == 0x3F) builder.AppendFormat(" - (Inverse Convention)\n");
+                if (ATR.TS == SCardATRConstants.TS_DIRECT) builder.AppendFormat(" - (Direct Convention)\n");
+                else if (ATR.TS == SCardATRConstants.TS_INVERSE) builder.AppendFormat(" - (Inverse Convention)\n");
                 builder.AppendFormat("T0    = 0x{0:X02} - Y(1): b{1} K: {2} (historical bytes)\n", ATR.T0, ConversionUtilities.IntegerToBinaryString(ATR.Y1, 4), ATR.historicalByteSz);
 
                 intfs = null;
@@ -553,11 +553,11 @@ namespace BravaRa
                         // mechanism bit is set.
                         if (mechanical == (uint)SCardMechanism.SCARD_M_NOSPECCHAR)
                             builder.AppendFormat("                      {0}\n", SCardMechanismString.table[SCardMechanism.SCARD_M_NOSPECCHAR]);
-                        if ((mechanical & ((uint)SCardMechanism.SCARD_M_CARDCAPTURE)) == 0x00000004)
+                        if ((mechanical & ((uint)SCardMechanism.SCARD_M_CARDCAPTURE)) == (uint)SCardMechanism.SCARD_M_CARDCAPTURE)
                             builder.AppendFormat("                      {0}\n", SCardMechanismString.table[SCardMechanism.SCARD_M_CARDCAPTURE]);
-                        if ((mechanical & ((uint)SCardMechanism.SCARD_M_CARDEJECT)) == 0x00000002)
+                        if ((mechanical & ((uint)SCardMechanism.SCARD_M_CARDEJECT)) == (uint)SCardMechanism.SCARD_M_CARDEJECT)
                             builder.AppendFormat("                      {0}\n", SCardMechanismString.table[SCardMechanism.SCARD_M_CARDEJECT]);
-                        if ((mechanical & ((uint)SCardMechanism.SCARD_M_CARDSWALLOW)) == 0x00000001)
+                        if ((mechanical & ((uint)SCardMechanism.SCARD_M_CARDSWALLOW)) == (uint)SCardMechanism.SCARD_M_CARDSWALLOW)
                             builder.AppendFormat("                      {0}\n", SCardMechanismString.table[SCardMechanism.SCARD_M_CARDSWALLOW]);
                     }
                     else builder.AppendFormat("Mechanical:           Unknown\n");
@@ -777,27 +777,27 @@ namespace BravaRa
                             }
                             else if (index > 2 && val.T == 15)
                             {
-                                if (val.value == 0x00)
+                                if (val.value == (byte)TXNVALTIDefs.NOADDGBL)
                                 {
                                     builder.AppendFormat(" - {0}", TXNVALTIDefsString.table[TXNVALTIDefs.NOADDGBL]);
                                 }
-                                else if (val.value == 0x88)
+                                else if (val.value == (byte)TXNVALTIDefs.SECCHAN)
                                 {
                                     builder.AppendFormat(" - {0}", TXNVALTIDefsString.table[TXNVALTIDefs.SECCHAN]);
                                 }
-                                else if (val.value == 0x8C)
+                                else if (val.value == (byte)TXNVALTIDefs.SECAPDU)
                                 {
                                     builder.AppendFormat(" - {0}", TXNVALTIDefsString.table[TXNVALTIDefs.SECAPDU]);
                                 }
-                                else if (val.value == 0x90)
+                                else if (val.value == (byte)TXNVALTIDefs.LOWIMP)
                                 {
                                     builder.AppendFormat(" - {0}", TXNVALTIDefsString.table[TXNVALTIDefs.LOWIMP]);
                                 }
-                                else if (val.value == 0xA0)
+                                else if (val.value == (byte)TXNVALTIDefs.UICCCLF)
                                 {
                                     builder.AppendFormat(" - {0}", TXNVALTIDefsString.table[TXNVALTIDefs.UICCCLF]);
                                 }
-                                else if (val.value == 0xC0)
+                                else if (val.value == (byte)TXNVALTIDefs.INTCHIP)
                                 {
                                     builder.AppendFormat(" - {0}", TXNVALTIDefsString.table[TXNVALTIDefs.INTCHIP]);
                                 }

@@ -553,7 +553,7 @@ namespace BravaRa
                 SCARD_READERSTATE[] rdrStates = new SCARD_READERSTATE[1];
 
                 rdrStates[0].szReader = readerName;
-                rdrStates[0].dwCurrentState = 0;    // unaware
+                rdrStates[0].dwCurrentState = (uint)SCardState.UNAWARE;
                 rdrStates[0].pvUserData = IntPtr.Zero;
                 rdrStates[0].dwEventState = 0;
                 rdrStates[0].cbAtr = 0;
@@ -1116,7 +1116,7 @@ namespace BravaRa
                 SCARD_READERSTATE[] rdrStates = new SCARD_READERSTATE[readerStateArraySz];
 
                 rdrStates[0].szReader = readerName;
-                rdrStates[0].dwCurrentState = 0;    // unaware
+                rdrStates[0].dwCurrentState = (uint)SCardState.UNAWARE;
                 rdrStates[0].pvUserData = IntPtr.Zero;
                 rdrStates[0].dwEventState = 0;
                 rdrStates[0].cbAtr = 0;
@@ -1803,7 +1803,7 @@ namespace BravaRa
                 {
                     // Get the attribute for ATR information
                     retCode = GetAttribArray(hCard, 
-                        (uint)SCardAtrributes.SCARD_ATTR_ATR_STRING, out ATR, out ATRsz);
+                        SCardAtrributes.SCARD_ATTR_ATR_STRING, out ATR, out ATRsz);
 
                     if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                         throw new SCardException(WinSCardAPIResources.SCARDCONNECTFAIL, retCode);
@@ -2494,7 +2494,7 @@ namespace BravaRa
                         if (j == 0)
                             outStr += "\"";
 
-                        if (((int)histBytes[j] >= 0x20) && ((int)histBytes[j] <= 0x7e))
+                        if ((histBytes[j] >= 0x20) && (histBytes[j] <= 0x7e))
                             outStr += (char)histBytes[j];
                         else
                             outStr += ".";
